@@ -5,8 +5,6 @@ using UnityEngine;
 
 namespace PairedDrawbridges;
 
-public sealed class FreeEndSnapMarker : MonoBehaviour { }
-
 static class FreeEndSnapping
 {
     /// <summary>

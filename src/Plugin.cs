@@ -39,7 +39,7 @@ namespace PairedDrawbridges {
       harmony = new Harmony(Guid); harmony.PatchAll(typeof(Plugin).Assembly);
       Logger.LogInfo("Paired Drawbridges 0.2.1 loaded. Requires matching mod on every client and server.");
     }
-    void OnDestroy() => harmony?.UnpatchSelf();
+    void OnDestroy() => harmony?.UnpatchAll(Guid);
 
     [HarmonyPatch(typeof(Door), "Awake")]
     static class RegisterBridge {

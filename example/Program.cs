@@ -9,8 +9,7 @@ using System.Linq;
 using UnityEngine;
 
 Scene.Start();
-var a = Scene.Bridge("piece_drawbridge", position: Vector3.zero);
-var b = Scene.Bridge("piece_drawbridge", position: new Vector3(19.116826f, 0, 0), yaw: 180);
+var (a, b) = Scene.Pair(Vector3.zero);
 var lone = Scene.Bridge("piece_drawbridge", position: new Vector3(0, 0, 30));
 string Partner(GameObject bridge) => bridge.GetComponent<BridgeAgent>().Partner() is BridgeAgent p ? "paired" : "no partner";
 Console.WriteLine($"Bridge A: {Partner(a)}; bridge B: {Partner(b)}; lone bridge: {Partner(lone)}");
@@ -26,7 +25,7 @@ lone.GetComponent<Door>().Interact(Scene.Player, false, false);
 Console.WriteLine($"Used the lone bridge: {States()}");
 
 var ghost = Scene.Ghost("piece_drawbridge", new Vector3(19.5f, 0, 30), 180);
-GameCamera.instance.transform.position = new Vector3(4, 3, 0); GameCamera.instance.transform.rotation = Quaternion.Euler(90, 0, 0);
+Scene.Aim(new Vector3(4, .4f, 0));
 Scene.Player.PieceRayTest(out var point, out _, out var piece, out _, out _, false);
 Console.WriteLine($"Aiming at A's deck reports {point} on {(piece == a.GetComponent<Piece>() ? "A" : "another piece")}");
 var pieces = new List<Piece>();

@@ -11,7 +11,7 @@ public static class Scene {
 
   /// <summary>
   /// The plug-in loads first, as at the game's start; then the world: the network, the scene with
-  /// the two drawbridge prefabs, a camera and the local player beside the first bridges' tips.
+  /// the two drawbridge prefabs, a camera and the local player.
   /// </summary>
   public static void Start() {
     new GameObject("BepInEx_Manager").AddComponent<Plugin>();
@@ -21,7 +21,6 @@ public static class Scene {
     scene.SetActive(true);
     new GameObject("Main Camera").AddComponent<GameCamera>();
     var player = new GameObject("Player"); player.SetActive(false);
-    player.transform.position = new Vector3(9.5f, 0, 2);
     player.AddComponent<ZNetView>(); Player = player.AddComponent<Player>(); Player.m_playerID = 42;
     Player.m_eye = new GameObject("EyePos").transform; Player.m_eye.SetParent(player.transform, false); Player.m_eye.localPosition = new Vector3(0, 1.6f, 0);
     player.SetActive(true);
@@ -42,6 +41,18 @@ public static class Scene {
     var box = deck.AddComponent<BoxCollider>(); box.center = new Vector3(4.8f, .2f, 0); box.size = new Vector3(9.6f, .4f, 4.5f);
     if (placed) go.SetActive(true);
     return go;
+  }
+
+  /// <summary>Two of the game's large drawbridges tip to tip, facing each other, with the player beside the tips.</summary>
+  public static (GameObject, GameObject) Pair(Vector3 at) {
+    Player.transform.position = at + new Vector3(9.5f, 0, 2);
+    return (Bridge("piece_drawbridge", position: at), Bridge("piece_drawbridge", position: at + new Vector3(19.116826f, 0, 0), yaw: 180));
+  }
+
+  /// <summary>Points the camera straight down at a point from 3 m above it.</summary>
+  public static void Aim(Vector3 point) {
+    GameCamera.instance.transform.position = point + new Vector3(0, 3, 0);
+    GameCamera.instance.transform.rotation = Quaternion.Euler(90, 0, 0);
   }
 
   /// <summary>The placement ghost of a prefab, with its free end, its only snap point, selected.</summary>

@@ -11,7 +11,7 @@ using UnityEngine;
 Scene.Start();
 var (a, b) = Scene.Pair(Vector3.zero);
 var lone = Scene.Bridge("piece_drawbridge", position: new Vector3(0, 0, 30));
-string Partner(GameObject bridge) => bridge.GetComponent<BridgeAgent>().Partner() is BridgeAgent p ? "paired" : "no partner";
+string Partner(GameObject bridge) => bridge.GetComponent<BridgeAgent>().Partner() != null ? "paired" : "no partner";
 Console.WriteLine($"Bridge A: {Partner(a)}; bridge B: {Partner(b)}; lone bridge: {Partner(lone)}");
 
 string States() => string.Join("; ", new[] { ("A", a), ("B", b), ("lone", lone) }.Select(x => $"{x.Item1} {(PairRules.Lowered(Scene.State(x.Item2)) ? "lowered" : "raised")}"));
@@ -30,4 +30,4 @@ Scene.Player.PieceRayTest(out var point, out _, out var piece, out _, out _, fal
 Console.WriteLine($"Aiming at A's deck reports {point} on {(piece == a.GetComponent<Piece>() ? "A" : "another piece")}");
 var pieces = new List<Piece>();
 Scene.Player.FindClosestSnapPoints(ghost.transform, .5f, out var own, out var other, pieces);
-Console.WriteLine($"Snapping joins the ghost's {own?.name} at {own?.position} to {other?.name} at {other?.position}");
+Console.WriteLine($"Snapping joins the ghost's {own?.name} at {own?.position} to the {(pieces.Contains(lone.GetComponent<Piece>()) ? "lone bridge's" : "other")} {other?.name} at {other?.position}");

@@ -65,7 +65,7 @@ public static class Scene {
 
   public static int State(GameObject bridge) => bridge.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state);
 
-  /// <summary>Moves the network clock on, as the game's time runs, past the pair's busy time.</summary>
+  /// <summary>Lets time pass before the next use: real time past the local debounce, and the network clock.</summary>
   public static void Wait(double seconds) {
     System.Threading.Thread.Sleep(300);
     ZNet.instance.m_netTime = ZNet.instance.m_netTime.AddSeconds(seconds);

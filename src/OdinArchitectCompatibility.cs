@@ -10,10 +10,10 @@ namespace PairedDrawbridges {
   // Exact bridge profiles from Odin's Architect 1.9.6. Other builds are intentionally unmatched.
   internal static class OdinArchitectCompatibility {
     internal const string PluginId = "Raelaziel.OdinArchitect";
-    internal const string Surtling = "wooden_drawbridge_1", IgSurtling = "wooden_drawbridge_2";
-    private const int SurtlingKind = 4, IgKind = 5;
-    private static readonly int SurtlingHash = "wooden_drawbridge_1".GetStableHashCode();
-    private static readonly int IgHash = "wooden_drawbridge_2".GetStableHashCode();
+    internal const string WoodenDrawbridge1 = "wooden_drawbridge_1", WoodenDrawbridge2 = "wooden_drawbridge_2";
+    private const int WoodenDrawbridge1Kind = 4, WoodenDrawbridge2Kind = 5;
+    private static readonly int WoodenDrawbridge1Hash = WoodenDrawbridge1.GetStableHashCode();
+    private static readonly int WoodenDrawbridge2Hash = WoodenDrawbridge2.GetStableHashCode();
     private static bool available;
 
     internal static void Initialize() {
@@ -22,18 +22,18 @@ namespace PairedDrawbridges {
       if (!Chainloader.PluginInfos.TryGetValue(PluginId, out var info)) return;
       available = info.Metadata.Version == new System.Version(1,9,6);
     }
-    internal static bool IsKind(int kind) => kind == SurtlingKind || kind == IgKind;
+    internal static bool IsKind(int kind) => kind == WoodenDrawbridge1Kind || kind == WoodenDrawbridge2Kind;
     internal static int Kind(int hash) {
       if (!available) return 0;
-      if (hash == SurtlingHash) return SurtlingKind;
-      return hash == IgHash ? IgKind : 0;
+      if (hash == WoodenDrawbridge1Hash) return WoodenDrawbridge1Kind;
+      return hash == WoodenDrawbridge2Hash ? WoodenDrawbridge2Kind : 0;
     }
     internal static bool Matches(GameObject go, int kind) {
       if (!available || !IsKind(kind) || go == null) return false;
       var door = go.transform.Find("door/door1");
       var box = door == null ? null : door.GetComponent<BoxCollider>();
       var panel = go.GetComponent<Door>();
-      float expectedWidth = kind == SurtlingKind ? .931236f : .937529f;
+      float expectedWidth = kind == WoodenDrawbridge1Kind ? .931236f : .937529f;
       // The box null check also covers a missing door child, so the axis measurements below never
       // dereference a null door.
       if (!(panel != null && panel.enabled && panel.m_checkGuardStone && panel.m_keyItem == null &&
@@ -50,7 +50,7 @@ namespace PairedDrawbridges {
              (box.size - new Vector3(3.699822f,5.796295f,.200000f)).sqrMagnitude < .000001f;
     }
     internal static Vector3 Tip(int kind) => new Vector3(
-      kind == SurtlingKind ? -1.042518f : -1.048331f, -.720007f, -5.818177f);
-    internal static float HalfWidth(int kind) => kind == SurtlingKind ? 1.722704f : 1.734345f;
+      kind == WoodenDrawbridge1Kind ? -1.042518f : -1.048331f, -.720007f, -5.818177f);
+    internal static float HalfWidth(int kind) => kind == WoodenDrawbridge1Kind ? 1.722704f : 1.734345f;
   }
 }

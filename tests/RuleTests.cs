@@ -123,7 +123,7 @@ public class RuleTests {
   [Fact]
   public void ArchitectPluginAtAnotherVersionGivesKind0() {
     var info = Chainloader.PluginInfos[OdinArchitectCompatibility.PluginId];
-    int hash = OdinArchitectCompatibility.Surtling.GetStableHashCode();
+    int hash = OdinArchitectCompatibility.WoodenDrawbridge1.GetStableHashCode();
     info.Metadata = new BepInPlugin(OdinArchitectCompatibility.PluginId, "architect", "1.9.7");
     OdinArchitectCompatibility.Initialize();
     try { Assert.Equal(0, BridgeAgent.Kind(hash)); }

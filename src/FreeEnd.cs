@@ -41,12 +41,8 @@ static class FreeEndSnapping
         for (int i = 0; i < parent.childCount; i++)
         {
             Transform child = parent.GetChild(i);
-            if (child.CompareTag("snappoint"))
-            {
-                bool tagHasExactRing = (child.localPosition - expected).sqrMagnitude < 1e-6f;
-                if (tagHasExactRing)
-                    return child;
-            }
+            if (child.CompareTag("snappoint") && (child.localPosition - expected).sqrMagnitude < 1e-6f)
+                return child;
             if (child.GetComponent<FreeEndSnapMarker>() != null)
                 marker = child;
         }
@@ -99,7 +95,7 @@ static class FreeEndSnapping
     // Runs only when vanilla found no snap pair; joins the ghost's free end
     // to the nearest free end of another drawbridge.
     [HarmonyPatch(typeof(Player), "FindClosestSnapPoints")]
-    static class FindRaisedFreeEnd
+    static class FindNearestFreeEnd
     {
         static void Postfix(Transform ghost, float maxSnapDistance,
             ref Transform a, ref Transform b, List<Piece> pieces,

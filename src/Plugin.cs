@@ -218,12 +218,12 @@ namespace PairedDrawbridges {
     }
     private void OnApply(long sender,ZPackage pkg) {
       if (!Valid || !view.IsOwner()) return;
-      var bridge=Find(pkg.ReadZDOID()); var other=Find(pkg.ReadZDOID()); var actor=pkg.ReadZDOID(); long peer=pkg.ReadLong();
+      var coordinator=Find(pkg.ReadZDOID()); var other=Find(pkg.ReadZDOID()); var actor=pkg.ReadZDOID(); long peer=pkg.ReadLong();
       bool want=pkg.ReadBool(); long issued=pkg.ReadLong();
       // The apply must come from the owner of this pair's coordinator, this bridge must still pair
       // with the named partner, and the time must be newer than the last applied one.
-      if (bridge==null || other==null || !bridge.Valid || bridge.view.GetZDO().GetOwner()!=sender ||
-          Coordinator(this,other)!=bridge || Partner()!=other || !PairRules.Fresh(Now,issued,view.GetZDO().GetLong(ApplyKey,0))) return;
+      if (coordinator==null || other==null || !coordinator.Valid || coordinator.view.GetZDO().GetOwner()!=sender ||
+          Coordinator(this,other)!=coordinator || Partner()!=other || !PairRules.Fresh(Now,issued,view.GetZDO().GetLong(ApplyKey,0))) return;
       var player=FindPlayer(actor,peer); if (player==null || !HasAccess(player,transform.position) || !HasAccess(player,other.transform.position)) return;
       // The door is used only when its state differs from the target and only while it can
       // interact. An unready door returns without recording the time.

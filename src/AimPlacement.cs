@@ -5,7 +5,6 @@
  */
 using HarmonyLib;
 using System.Collections.Generic;
-using System.Reflection.Emit;
 using UnityEngine;
 
 namespace PairedDrawbridges {

@@ -49,7 +49,7 @@ namespace PairedDrawbridges {
     public static bool Lowered(int nativeState,int kind=1) => kind==3 ? nativeState==0 : nativeState!=0;
     public static bool TargetForInteraction(int sourceState) => !Lowered(sourceState);
     public static bool NeedsChange(int currentState,bool targetLowered,int kind=1) => Lowered(currentState,kind)!=targetLowered;
-    private const long TickRate=10000000;
+    private const long TickRate=TimeSpan.TicksPerSecond;
     /// <summary>
     /// A timestamp must be newer than the last accepted one and lie between two TickRate before now
     /// and one TickRate after. For example, with now 50,000,000 and last 40,000,000, issued

@@ -42,7 +42,7 @@ public sealed class ZPackage {
   readonly List<byte> data = new List<byte>(); int read;
   public void Write(long value) => data.AddRange(BitConverter.GetBytes(value));
   public void Write(bool value) => data.AddRange(BitConverter.GetBytes(value));
-  public void Write(ZDOID value) { Write(value.UserID); Write((long)value.ID); }
+  public void Write(ZDOID value) { Write(value.UserID); Write(value.ID); }
   public long ReadLong() => BitConverter.ToInt64(Take(8));
   public bool ReadBool() => BitConverter.ToBoolean(Take(1));
   public ZDOID ReadZDOID() => new ZDOID(ReadLong(), (uint)ReadLong());
